@@ -138,8 +138,9 @@ public class LazyObjectModel<T> : IDisposable where T : class
 
 	public override int GetHashCode()
 	{
-		// Bound handles hash by id, so handles for one id are equal and hash alike.
-		return (Id ?? this).GetHashCode();
+		// Bound handles hash by id, so handles for one id are equal and hash alike. An unbound
+		// handle hashes by its own identity.
+		return Id?.GetHashCode() ?? base.GetHashCode();
 	}
 
 	#endregion

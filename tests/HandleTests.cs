@@ -40,6 +40,8 @@ public class HandleTests
 			Assert.Equal(same.GetHashCode(), handle.GetHashCode());
 		}
 		Assert.NotEqual(new LazyObjectModel<Item>("h1"), handle);
+		var unbound = new LazyObjectModel<Item>();
+		Assert.Contains(unbound, new HashSet<LazyObjectModel<Item>> { unbound, handle });
 
 		handle.Dispose();
 		Assert.Throws<ObjectDisposedException>(() => handle.Get());
