@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
+using System.Threading;
 
 namespace SolmeTix.LazyProvider;
 
@@ -21,12 +22,12 @@ public abstract class LazyObjectProvider : ILazyObjectProvider
 	/// <summary>
 	///     Таблицы подписок на изменение объекта <TypeName, SubscriptionTable>, SubscriptionTable - <Id, Delegate>
 	/// </summary>
-	private readonly Dictionary<string, Dictionary<object, object>> _subscriptionTables = new();
+	private readonly ConcurrentDictionary<string, ConcurrentDictionary<object, object>> _subscriptionTables = new();
 
 	/// <summary>
 	///     Глобальные подписки на объекта определённого типа - <TypeName, Delegate>
 	/// </summary>
-	private readonly Dictionary<string, object> _globalSubscriptions = new();
+	private readonly ConcurrentDictionary<string, object> _globalSubscriptions = new();
 
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]
 	protected abstract T RestoreObject<T>(object id, string typeName) where T : class;
@@ -276,10 +277,12 @@ public abstract class LazyObjectProvider : ILazyObjectProvider
 		// unloaded until requested.
 		_holderTables.GetOrAdd(typeName, s => new ConcurrentDictionary<object, ObjectHolder>()).AddOrUpdate(id, key => new ObjectHolder {ReferenceCounter = 1}, IncrementHolder);
 
-		var innerDict = (DelegateHolder<T>)_subscriptionTables.GetOrAdd(typeName, s => new Dictionary<object, object>()).GetOrAdd(id, key => new DelegateHolder<T>());
+		var innerDict = (DelegateHolder<T>)_subscriptionTables.GetOrAdd(typeName, s => new ConcurrentDictionary<object, object>()).GetOrAdd(id, key => new DelegateHolder<T>());
 
 		// Handlers combine on the shared holder object, so the stored entry never needs replacing.
-		innerDict.Delegate += handler;
+		// Combining under the holder's lock keeps concurrent subscribers from losing handlers.
+		lock (innerDict)
+			innerDict.Delegate += handler;
 	}
 
 	/// <summary>
@@ -292,33 +295,36 @@ public abstract class LazyObjectProvider : ILazyObjectProvider
 		// An id that was never subscribed gets an empty holder with a counter of 0.
 		_holderTables.GetOrAdd(typeName, s => new ConcurrentDictionary<object, ObjectHolder>()).AddOrUpdate(id, key => new ObjectHolder {ReferenceCounter = 0}, DecrementHolder);
 
-		if (_subscriptionTables.GetOrAdd(typeName, s => new Dictionary<object, object>()).TryGetValue(id, out var daleHolder))
-			((DelegateHolder<T>)daleHolder).Delegate -= handler;
+		if (_subscriptionTables.GetOrAdd(typeName, s => new ConcurrentDictionary<object, object>()).TryGetValue(id, out var daleHolder))
+			lock (daleHolder)
+				((DelegateHolder<T>)daleHolder).Delegate -= handler;
 	}
 
 	public void SubscribeOnAllUpdates<T>(LazyObjectUpdated<T> handler) where T : class
 	{
 		var typeName = typeof(T).Name;
 		var holder = (DelegateHolder<T>)_globalSubscriptions.GetOrAdd(typeName, s => new DelegateHolder<T>());
-		holder.Delegate += handler;
+		lock (holder)
+			holder.Delegate += handler;
 	}
 
 	public void UnSubscribeOfAllUpdates<T>(LazyObjectUpdated<T> handler) where T : class
 	{
 		var typeName = typeof(T).Name;
 		var holder = (DelegateHolder<T>)_globalSubscriptions.GetOrAdd(typeName, s => new DelegateHolder<T>());
-		holder.Delegate -= handler;
+		lock (holder)
+			holder.Delegate -= handler;
 	}
 
 	private ObjectHolder IncrementHolder(object id, ObjectHolder objectHolder)
 	{
-		objectHolder.ReferenceCounter++;
+		Interlocked.Increment(ref objectHolder.ReferenceCounter);
 		return objectHolder;
 	}
 
 	private ObjectHolder DecrementHolder(object id, ObjectHolder objectHolder)
 	{
-		objectHolder.ReferenceCounter--;
+		Interlocked.Decrement(ref objectHolder.ReferenceCounter);
 		return objectHolder;
 	}
 

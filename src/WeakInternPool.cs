@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 
 namespace SolmeTix.LazyProvider;
 
@@ -10,7 +11,7 @@ public class WeakInternPool<T> where T : class
 {
     public int NewSlotsOnResize { get; set; } = 16;
 
-    private readonly object RESIZE_LOCK = new();
+    private readonly Lock RESIZE_LOCK = new();
 
     private WeakReference<T>[] _weakArray = new WeakReference<T>[16];
 
@@ -18,6 +19,10 @@ public class WeakInternPool<T> where T : class
     {
         if (obj == null)
             throw new ArgumentNullException(nameof(obj));
+
+        // One caller at a time scans and stores, so two callers with equal objects can't both miss
+        // and store their own. The lock is re-entered by the resize below.
+        using var scope = RESIZE_LOCK.EnterScope();
 
         int index = -1;
         WeakReference<T>[] array = _weakArray;
@@ -72,7 +77,7 @@ public class WeakInternPool<T> where T : class
         // first new slot and fill the rest with empty references.
         lock (RESIZE_LOCK)
         {
-            index = array.Length;
+            index = _weakArray.Length;
 
             var size = _weakArray.Length + NewSlotsOnResize;
 
