@@ -100,7 +100,7 @@ public abstract class LazyObjectProvider : ILazyObjectProvider
 	/// <summary>
 	/// GetOrAdd passes the id here; it is ignored.
 	/// </summary>
-	private ObjectHolder CreateHolder(object typeName)
+	private ObjectHolder CreateHolder(object id)
 	{
 		return new ObjectHolder();
 	}
@@ -211,8 +211,8 @@ public abstract class LazyObjectProvider : ILazyObjectProvider
 
 		if (_subscriptionTables.TryGetValue(typeName, out var subscriptionTable))
 		{
-			if (subscriptionTable.TryGetValue(id, out var daleHolder))
-				((DelegateHolder<T>)daleHolder).Delegate?.Invoke(id, obj);
+			if (subscriptionTable.TryGetValue(id, out var delegateHolder))
+				((DelegateHolder<T>)delegateHolder).Delegate?.Invoke(id, obj);
 		}
 
 		if (_globalSubscriptions.TryGetValue(typeName, out var allHolder))
@@ -229,8 +229,8 @@ public abstract class LazyObjectProvider : ILazyObjectProvider
 			{
 				var kv = objects[i];
 
-				if (subscriptionTable.TryGetValue(kv.Key, out var daleHolder))
-					((DelegateHolder<T>)daleHolder).Delegate?.Invoke(kv.Key, kv.Value);
+				if (subscriptionTable.TryGetValue(kv.Key, out var delegateHolder))
+					((DelegateHolder<T>)delegateHolder).Delegate?.Invoke(kv.Key, kv.Value);
 			}
 		}
 
@@ -238,14 +238,14 @@ public abstract class LazyObjectProvider : ILazyObjectProvider
 		{
 			// The handler is read once, so handlers added during the loop miss the rest of this
 			// batch.
-			var eventHendler = ((DelegateHolder<T>)allHolder).Delegate;
+			var eventHandler = ((DelegateHolder<T>)allHolder).Delegate;
 			
-			if (eventHendler != null)
+			if (eventHandler != null)
 			{
 				for (var i = 0; i < objects.Length; i++)
 				{
 					var kv = objects[i];
-					eventHendler(kv.Key, kv.Value);
+					eventHandler(kv.Key, kv.Value);
 				}
 			}
 		}
@@ -277,12 +277,12 @@ public abstract class LazyObjectProvider : ILazyObjectProvider
 		// unloaded until requested.
 		_holderTables.GetOrAdd(typeName, s => new ConcurrentDictionary<object, ObjectHolder>()).AddOrUpdate(id, key => new ObjectHolder {ReferenceCounter = 1}, IncrementHolder);
 
-		var innerDict = (DelegateHolder<T>)_subscriptionTables.GetOrAdd(typeName, s => new ConcurrentDictionary<object, object>()).GetOrAdd(id, key => new DelegateHolder<T>());
+		var delegateHolder = (DelegateHolder<T>)_subscriptionTables.GetOrAdd(typeName, s => new ConcurrentDictionary<object, object>()).GetOrAdd(id, key => new DelegateHolder<T>());
 
 		// Handlers combine on the shared holder object, so the stored entry never needs replacing.
 		// Combining under the holder's lock keeps concurrent subscribers from losing handlers.
-		lock (innerDict)
-			innerDict.Delegate += handler;
+		lock (delegateHolder)
+			delegateHolder.Delegate += handler;
 	}
 
 	/// <summary>
@@ -295,9 +295,9 @@ public abstract class LazyObjectProvider : ILazyObjectProvider
 		// An id that was never subscribed gets an empty holder with a counter of 0.
 		_holderTables.GetOrAdd(typeName, s => new ConcurrentDictionary<object, ObjectHolder>()).AddOrUpdate(id, key => new ObjectHolder {ReferenceCounter = 0}, DecrementHolder);
 
-		if (_subscriptionTables.GetOrAdd(typeName, s => new ConcurrentDictionary<object, object>()).TryGetValue(id, out var daleHolder))
-			lock (daleHolder)
-				((DelegateHolder<T>)daleHolder).Delegate -= handler;
+		if (_subscriptionTables.GetOrAdd(typeName, s => new ConcurrentDictionary<object, object>()).TryGetValue(id, out var delegateHolder))
+			lock (delegateHolder)
+				((DelegateHolder<T>)delegateHolder).Delegate -= handler;
 	}
 
 	public void SubscribeOnAllUpdates<T>(LazyObjectUpdated<T> handler) where T : class
@@ -332,9 +332,9 @@ public abstract class LazyObjectProvider : ILazyObjectProvider
 	{
 		var snapShot = _holderTables.Values.ToArray();
 
-		foreach (var pair in snapShot)
+		foreach (var objectTable in snapShot)
 		{
-			foreach (var holder in pair.Values.ToArray())
+			foreach (var holder in objectTable.Values.ToArray())
 			{
 				// Only the object is cleared. The holder, id and subscriptions stay, and the next
 				// GetObject restores the object from the store.
