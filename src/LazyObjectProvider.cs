@@ -87,14 +87,13 @@ public abstract class LazyObjectProvider : ILazyObjectProvider
 	/// </summary>
 	public T GetObject<T>(object id) where T : class
 	{
-		var type = typeof(T);
-		var typeName = type.Name;
+		var typeName = typeof(T).Name;
 		var objectTable = _holderTables.GetOrAdd(typeName, s => new ConcurrentDictionary<object, ObjectHolder>());
 		// A null Object means the object was never loaded or has been purged. If RestoreObject
 		// returns null, the holder stays empty and the next call restores again.
 		var holder = objectTable.GetOrAdd(id, CreateHolder);
 
-		return holder.Object == null ? (T) (holder.Object = RestoreObject<T>(id, type.Name)) : (T) holder.Object;
+		return holder.Object == null ? (T) (holder.Object = RestoreObject<T>(id, typeName)) : (T) holder.Object;
 	}
 
 	/// <summary>
