@@ -116,7 +116,7 @@ public abstract class LazyObjectProvider : ILazyObjectProvider
 		// Replaces the stored object and notifies even if nothing changed.
 		holder.Object = obj;
 
-		RiseObjectsUpdatedEvent(typeName, id, obj);
+		RaiseObjectsUpdatedEvent(typeName, id, obj);
 	}
 
 	public T UpdateIfExist<T>(object id, Action<T> update) where T : class
@@ -147,7 +147,7 @@ public abstract class LazyObjectProvider : ILazyObjectProvider
 			objectTable.GetOrAdd(kv.Key, CreateHolder).Object = kv.Value;
 		}
 
-		RiseObjectsUpdatedEvent(typeName, objects);
+		RaiseObjectsUpdatedEvent(typeName, objects);
 	}
 
 	public T UpdateOrCreateObject<T>(object id, Action<T> update = null, Func<T> create = null) where T : class
@@ -163,7 +163,7 @@ public abstract class LazyObjectProvider : ILazyObjectProvider
 			if (update != null)
 			{
 				update(obj);
-				RiseObjectsUpdatedEvent(typeName, id, obj);
+				RaiseObjectsUpdatedEvent(typeName, id, obj);
 			}
 
 			return obj;
@@ -198,12 +198,12 @@ public abstract class LazyObjectProvider : ILazyObjectProvider
 
 		objectHolder.Object = obj;
 
-		RiseObjectsUpdatedEvent(typeName, id, obj);
+		RaiseObjectsUpdatedEvent(typeName, id, obj);
 
 		return obj;
 	}
 
-	private void RiseObjectsUpdatedEvent<T>(string typeName, object id, T obj) where T : class
+	private void RaiseObjectsUpdatedEvent<T>(string typeName, object id, T obj) where T : class
 	{
 		// Notification order: override hook, then per-id subscribers, then global subscribers.
 		OnObjectUpdated(id, obj);
@@ -218,7 +218,7 @@ public abstract class LazyObjectProvider : ILazyObjectProvider
 			((DelegateHolder<T>)allHolder).Delegate?.Invoke(id, obj);
 	}
 
-	private void RiseObjectsUpdatedEvent<T>(string typeName, KeyValuePair<object, T>[] objects) where T : class
+	private void RaiseObjectsUpdatedEvent<T>(string typeName, KeyValuePair<object, T>[] objects) where T : class
 	{
 		OnObjectsUpdated(objects);
 
