@@ -49,7 +49,7 @@ public class WeakInternPool<T> where T : class
             // it was refilled meanwhile, the loop below rescans for another dead slot.
             lock (array[index])
             {
-                if (!array[index].TryGetTarget(out var target))
+                if (!array[index].TryGetTarget(out var _))
                 {
                     array[index].SetTarget(obj);
                     return obj;
